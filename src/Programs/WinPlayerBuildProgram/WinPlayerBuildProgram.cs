@@ -77,7 +77,7 @@ namespace WinPlayerBuildProgram
 
         IEnumerable<NPath> SetupResources()
         {
-            return FilesHelper.SetupCopyOfExistingFilesInDirectory((NPath) $"{PlayerDataDir}/Resources", (NPath) $"{VariationDir}/Data/Resources");
+            return FilesHelper.SetupCopyOfExistingFilesInDirectory($"{PlayerDataDir}/Resources", $"{VariationDir}/Data/Resources");
         }
 
         /// <summary>
@@ -89,7 +89,7 @@ namespace WinPlayerBuildProgram
                 return Array.Empty<NPath>();
 
             var fileOutputs = new List<NPath>();
-            fileOutputs.Add(SetupCopyFile(DestinationPath, (NPath) $"{PlayerBuildConfig.StagingArea}/WindowsPlayer.exe"));
+            fileOutputs.Add(SetupCopyFile(DestinationPath, $"{PlayerBuildConfig.StagingArea}/WindowsPlayer.exe"));
             fileOutputs.Add(SetupVariationNativeBinaries(PlayerLibDir, VariationDir));
 
             var files = fileOutputs;
@@ -101,9 +101,9 @@ namespace WinPlayerBuildProgram
 
             if (PlayerBuildConfig.UseIl2Cpp)
             {
-                files.Add(SetupCopyFileTo(PlayerBackupDir, (NPath) $"{Il2CppOutput}/build/GameAssembly.pdb"));
+                files.Add(SetupCopyFileTo(PlayerBackupDir, $"{Il2CppOutput}/build/GameAssembly.pdb"));
                 if (WinPlayerBuildConfig.CopyPdbFiles)
-                    files.Add(SetupCopyFileTo(PlayerLibDir, (NPath) $"{Il2CppOutput}/build/GameAssembly.pdb"));
+                    files.Add(SetupCopyFileTo(PlayerLibDir, $"{Il2CppOutput}/build/GameAssembly.pdb"));
             }
 
             return files;
@@ -174,7 +174,7 @@ namespace WinPlayerBuildProgram
 
                 var mapPathToProject = new Func<NPath, NPath>(p => $"{il2CppProjectDir}/Source/{p.RelativeTo($"{Il2CppOutput}/cpp")}");
                 var copiedIl2CppOutputFiles = il2CppOutputfiles.Select(p => CopyTool.Instance().Setup(mapPathToProject(p), p)).ToArray();
-                var il2CppDataFiles = SetupCopyOfGeneratedFilesInDirectory((NPath) $"{PlayerDataDir}/{PlayerIl2CppDataDir}", (NPath) $"{Il2CppOutput}/data")
+                var il2CppDataFiles = SetupCopyOfGeneratedFilesInDirectory($"{PlayerDataDir}/{PlayerIl2CppDataDir}", $"{Il2CppOutput}/data")
                     .ToArray();
                 setup.Add(il2CppDataFiles);
 
@@ -188,7 +188,7 @@ namespace WinPlayerBuildProgram
                 setup.Add(il2CppAdditionFiles);
                 setup.Add(copiedIl2CppOutputFiles);
                 setup.Add(SetupCopyFileTo(il2CppProjectDir + "/IL2CPP", EditorConfig.Il2CppDir + "/il2cpp_root"));
-                setup.Add(SetupCopyOfGeneratedFilesInDirectory($"{IdeProjectRootDirectory}/{PlayerBuildConfig.ProductName}/Managed", $"{LinkerOutput}"));
+                setup.Add(SetupCopyOfGeneratedFilesInDirectory($"{IdeProjectRootDirectory}/{PlayerBuildConfig.ProductName}/Managed", LinkerOutput));
 
                 setup.Add(VisualStudioProjectBuilder.SetupProjectFiltersFileContents(vcxprojFile, alsoCopyNativeFiles, il2CppProjectDir));
                 setup.Add(TextFile.Setup(vcxprojFile,
@@ -227,7 +227,7 @@ namespace WinPlayerBuildProgram
             ));
 
             if (PlayerBuildConfig.GenerateIdeProject && PlayerBuildConfig.UseIl2Cpp)
-                files.Add(SetupCopyFileTo(targetBinDir, (NPath) $"{sourceVariationDir}/baselib.dll.lib"));
+                files.Add(SetupCopyFileTo(targetBinDir, $"{sourceVariationDir}/baselib.dll.lib"));
 
             return files;
         }
