@@ -88,11 +88,9 @@ namespace WinPlayerBuildProgram
             if (PlayerBuildConfig.GenerateIdeProject || PlayerBuildConfig.InstallIntoBuildsFolder)
                 return Array.Empty<NPath>();
 
-            var fileOutputs = new List<NPath>();
-            fileOutputs.Add(SetupCopyFile(DestinationPath, $"{PlayerBuildConfig.StagingArea}/WindowsPlayer.exe"));
-            fileOutputs.Add(SetupVariationNativeBinaries(PlayerLibDir, VariationDir));
-
-            var files = fileOutputs;
+            var files = new List<NPath>();
+            files.Add(SetupCopyFile(DestinationPath, $"{PlayerBuildConfig.StagingArea}/WindowsPlayer.exe"));
+            files.Add(SetupVariationNativeBinaries(PlayerLibDir, VariationDir));
 
             if (PlayerBuildConfig.UseCoreCLR)
             {
