@@ -206,10 +206,9 @@ namespace WinPlayerBuildProgram
             var nvidiaModuleEnabled = EditorConfig.Packages.Any(x => x.Name == "com.unity.modules.nvidia");
 
             var files = new List<NPath>(SetupCopyOfExistingFilesInDirectory(targetBinDir, sourceVariationDir, fileCopyFilterFunc: file =>
-            !(
-                !(file.Parent == sourceVariationDir) ||
-                (
-                    ((file.HasExtension("exe")) && (file.FileName.StartsWith("WindowsPlayer"))) ||
+                file.Parent == sourceVariationDir &&
+                !(
+                    (file.HasExtension("exe") && file.FileName.StartsWith("WindowsPlayer")) ||
                     (
                         file.HasExtension("pdb") && file.FileName.StartsWith("WindowsPlayer") &&
                         PlayerBuildConfig.GenerateIdeProject ||
@@ -219,8 +218,7 @@ namespace WinPlayerBuildProgram
                         (file.HasExtension("pdb") && !WinPlayerBuildConfig.CopyPdbFiles) ||
                         (!nvidiaModuleEnabled && (file.FileNameWithoutExtension == "NVUnityPlugin" || file.FileNameWithoutExtension == "nvngx_dlss"))
                     )
-                )
-            ) ||
+                ) ||
                 file.IsChildOf($"{sourceVariationDir}/MonoBleedingEdge")
             ));
 
